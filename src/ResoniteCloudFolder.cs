@@ -288,8 +288,9 @@ public sealed class ResoniteCloudFolder : IStoredFolder
 
         var directory = await GetDirectoryAsync(cancellationToken).ConfigureAwait(false);
 
-        // Only file records count; a folder of the same name gives false.
-        return directory.Records.Any(record => IsFile(record) && record.Name == name);
+        // Only file records count; a folder of the same name gives false. CreateFileAsync stores the
+        // name without its extension, so it is looked up in that form.
+        return directory.Records.Any(record => IsFile(record) && record.Name == Path.GetFileNameWithoutExtension(name));
     }
 
     /// <inheritdoc />
@@ -326,7 +327,7 @@ public sealed class ResoniteCloudFolder : IStoredFolder
     }
 
     /// <summary>
-    /// Loads <paramref name="directory"/> again from the cloud and reports whether it
+    /// Loads <paramref name="directory"/> from the cloud and reports whether it
     /// ended up fully loaded.
     /// </summary>
     private async Task<bool> ReloadDirectoryAsync(RecordDirectory directory, CancellationToken cancellationToken)
@@ -335,16 +336,10 @@ public sealed class ResoniteCloudFolder : IStoredFolder
 
         await Task.Run(async () =>
         {
-            var entryRecord = directory.EntryRecord;
-
-            var reloaded = entryRecord is not null
-                ? new RecordDirectory(entryRecord, null, engine)
-                : new RecordDirectory(directory.OwnerId, directory.Path, engine);
-
-            await reloaded.EnsureFullyLoaded().ConfigureAwait(false);
+            await directory.EnsureFullyLoaded().ConfigureAwait(false);
 
             _logger?.Debug(() =>
-                $"Loading {Location} again left it {directory.CurrentLoadState}.");
+                $"Loading {Location} from the cloud left it {directory.CurrentLoadState}.");
         }, cancellationToken).ConfigureAwait(false);
 
         return directory.CurrentLoadState == RecordDirectory.LoadState.FullyLoaded;
