@@ -332,7 +332,7 @@ public sealed class ResoniteCloudFolder : IStoredFolder
     /// </summary>
     private async Task<bool> ReloadDirectoryAsync(RecordDirectory directory, CancellationToken cancellationToken)
     {
-        var engine = await GetReadyEngineAsync(cancellationToken).ConfigureAwait(false);
+        await GetReadyEngineAsync(cancellationToken).ConfigureAwait(false);
 
         await Task.Run(async () =>
         {
