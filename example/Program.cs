@@ -36,8 +36,7 @@ var entries = await folder.ListAsync();
 foreach (var entry in entries)
     Console.WriteLine($"{entry.Name} ({entry.Kind})");
 
-// The cloud lists a file under its name without the extension, so the created file's own name is
-// looked for.
+// The created file is looked for by its own name.
 var listed = entries.First(entry => entry.Kind == StorageEntryKind.File && entry.Name == file.Name);
 Console.WriteLine(await folder.OpenFile(listed).ReadAsync());
 

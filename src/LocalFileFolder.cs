@@ -181,10 +181,15 @@ public sealed class LocalFileFolder : IStoredFolder
 			try
 			{
 				// Timestamps are read through FileSystemInfo, which reports a fixed placeholder
-				// time rather than throwing for a missing path.
+				// time rather than throwing for a missing path, so a vanished entry is checked for.
 				FileSystemInfo info = kind == StorageEntryKind.Folder
 				                      ? new DirectoryInfo(path)
 				                      : new FileInfo(path);
+
+				if (!info.Exists)
+				{
+					return new Entry(name, kind, null, null);
+				}
 
 				return new Entry(name, kind, info.LastWriteTimeUtc, info.CreationTimeUtc);
 			}

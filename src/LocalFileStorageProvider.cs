@@ -18,7 +18,7 @@ public sealed class LocalFileStorageProvider : IStorageProvider
 		// another scheme lands here.
 		if (!CanHandle(folder))
 		{
-			throw new NotSupportedException($"\"{folder}\" is not a local file path.");
+			throw new ArgumentException($"\"{folder}\" is not a local file path.", nameof(folder));
 		}
 
 		// Absolute file URIs give their decoded local path; relative ones are unescaped by hand,

@@ -67,8 +67,8 @@ public sealed class ResoniteCloudFolder : IStoredFolder
         // thread raising OnReady or SessionChanged, inside the engine's event dispatch.
         var ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        // Any session change completes the wait without checking IsReady again.
-        void TryCompleteFromSession(UserSession session) => ready.TrySetResult(true);
+        // A session change, such as a logout, completes the wait only when the engine is ready too.
+        void TryCompleteFromSession(UserSession session) => TryComplete();
 
         void TryComplete()
         {
@@ -214,7 +214,7 @@ public sealed class ResoniteCloudFolder : IStoredFolder
             {
                 OwnerId = directory.OwnerId,
                 RecordId = RecordHelper.GenerateRecordID(),
-                Name = Path.GetFileNameWithoutExtension(name),
+                Name = name,
                 RecordType = GetRecordType(name),
                 AssetURI = assetUri.ToString(),
                 Path = directory.ChildRecordPath
@@ -288,9 +288,8 @@ public sealed class ResoniteCloudFolder : IStoredFolder
 
         var directory = await GetDirectoryAsync(cancellationToken).ConfigureAwait(false);
 
-        // Only file records count; a folder of the same name gives false. CreateFileAsync stores the
-        // name without its extension, so it is looked up in that form.
-        return directory.Records.Any(record => IsFile(record) && record.Name == Path.GetFileNameWithoutExtension(name));
+        // Only file records count; a folder of the same name gives false.
+        return directory.Records.Any(record => IsFile(record) && record.Name == name);
     }
 
     /// <inheritdoc />
@@ -587,7 +586,9 @@ public sealed class ResoniteCloudFolder : IStoredFolder
 
             if (existingChild is null)
             {
-                var parent = LoadDirectory(engine, ownerId, parentPath)
+                // The owner's root has no directory record, so LoadDirectory gives null for it; the
+                // root loaded above is the parent of the first element.
+                var parent = (parentPath.Length == 0 ? root : LoadDirectory(engine, ownerId, parentPath))
                     ?? throw new IOException($"The record directory {parentPath} under {ownerId} doesn't exist.");
 
                 parent.AddSubdirectory(element, false);

@@ -35,6 +35,9 @@ public sealed class ResoniteCloudFolderTests : IDisposable
         await folder.EnsureExistsAsync();
         await folder.EnsureExistsAsync();
         Assert.Equal(["Data"], await ListNamesAsync(Folder("resrec:///U-a/Inventory/Plugin")));
+        // A folder directly under the owner's root, which has no directory record, is created too.
+        await Folder("resrec:///U-a/Plugin").EnsureExistsAsync();
+        Assert.Empty(await Folder("resrec:///U-a/Plugin").ListAsync());
 
         await folder.CreateFileAsync("notes.txt", "first");
         Assert.True(await folder.FileExistsAsync("notes.txt"));
@@ -43,9 +46,8 @@ public sealed class ResoniteCloudFolderTests : IDisposable
         await sub.CreateFileAsync("inner.txt", "inner");
         Assert.True(await sub.FileExistsAsync("inner.txt"));
 
-        // The listing shows a file under the name it is stored by, without its extension.
         var entries = await folder.ListAsync();
-        Assert.Equal(["Sub", "notes"], entries.Select(entry => entry.Name));
+        Assert.Equal(["Sub", "notes.txt"], entries.Select(entry => entry.Name));
         Assert.Equal([StorageEntryKind.Folder, StorageEntryKind.File], entries.Select(entry => entry.Kind));
 
         var file = folder.OpenFile(entries[1]);
@@ -91,8 +93,8 @@ public sealed class ResoniteCloudFolderTests : IDisposable
         var sub = await Folder("resrec:///U-a/Inventory").CreateFolderAsync("Sub");
         await sub.CreateFileAsync("inner.txt", "inner");
 
-        Assert.Equal(["inner"], await ListNamesAsync(Folder("resrec:///U-a/Inventory/Sub")));
-        Assert.Equal(["inner"], await ListNamesAsync(Folder(((ResoniteCloudFolder)sub).Location.ToString())));
+        Assert.Equal(["inner.txt"], await ListNamesAsync(Folder("resrec:///U-a/Inventory/Sub")));
+        Assert.Equal(["inner.txt"], await ListNamesAsync(Folder(((ResoniteCloudFolder)sub).Location.ToString())));
     }
 
     [Fact]
