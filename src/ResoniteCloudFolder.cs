@@ -146,7 +146,7 @@ public sealed class ResoniteCloudFolder : IStoredFolder
             .Select(record => (IStorageEntry)new Entry(record, StorageEntryKind.File))
             .Concat(directory.Subdirectories
                 .Where(subdirectory => !string.IsNullOrEmpty(subdirectory.Name))
-                .Select(subdirectory => (IStorageEntry)new Entry(subdirectory, StorageEntryKind.Folder)))
+                .Select(subdirectory => new Entry(subdirectory, StorageEntryKind.Folder)))
             .Where(entry => StorageFileName.IsValid(entry.Name))
             .OrderBy(entry => entry.Name, StringComparer.Ordinal)
             .ToArray();
@@ -231,13 +231,10 @@ public sealed class ResoniteCloudFolder : IStoredFolder
             return newRecord;
         }, cancellationToken).ConfigureAwait(false);
 
-        // The record is saved in the background; a failure is only logged.
-        var saveError = (Action<Task<RecordManager.RecordSaveResult>>)(task =>
-            _logger?.Warn(() => $"Saving the record for \"{record.Name}\" to {Location} failed:\n" + task.Exception));
-
         // The save isn't awaited: the file is returned before the record reaches the cloud, and a
         // failed save is only logged.
-        engine.RecordManager.SaveRecord(record).ContinueWith(saveError,
+        engine.RecordManager.SaveRecord(record).ContinueWith(task =>
+            _logger?.Warn(() => $"Saving the record for \"{record.Name}\" to {Location} failed:\n" + task.Exception),
             TaskContinuationOptions.OnlyOnFaulted);
 
         return new ResoniteCloudFile(record, this);
