@@ -563,7 +563,7 @@ public sealed class ResoniteCloudFolder : IStoredFolder
         if (!root.CanWrite)
             throw new InvalidOperationException($"Not allowed to write to the records of \"{ownerId}\".");
 
-        var occurred = string.Empty;
+        var currentPath = string.Empty;
 
         // Each level is created only when loading it yields nothing, so running this again over an
         // existing path creates nothing. A missing parent is reported rather than skipped.
@@ -571,15 +571,15 @@ public sealed class ResoniteCloudFolder : IStoredFolder
         {
             // Elements are joined with a backslash whichever separator the location used, because
             // SplitPath accepts both '\' and '/'.
-            occurred = occurred.Length == 0 ? element : $"{occurred}\\{element}";
+            currentPath = currentPath.Length == 0 ? element : $"{currentPath}\\{element}";
 
             // parentPath is the accumulated path minus the last element and its separator. For
-            // occurred "Tools\Examples" with element "Examples", the length is 14 - 8 - 1 = 5,
+            // currentPath "Tools\Examples" with element "Examples", the length is 14 - 8 - 1 = 5,
             // giving "Tools". For the first element "Tools", 5 - 5 - 1 = -1 is clamped to 0,
             // giving "", which is the owner's root.
-            var parentPath = occurred[..Math.Max(0, occurred.Length - element.Length - 1)];
+            var parentPath = currentPath[..Math.Max(0, currentPath.Length - element.Length - 1)];
 
-            var existingChild = LoadDirectory(engine, ownerId, occurred);
+            var existingChild = LoadDirectory(engine, ownerId, currentPath);
 
             if (existingChild is null)
             {
@@ -590,8 +590,8 @@ public sealed class ResoniteCloudFolder : IStoredFolder
 
                 parent.AddSubdirectory(element, false);
 
-                existingChild = LoadDirectory(engine, ownerId, occurred)
-                    ?? throw new IOException($"The directory {occurred} wasn't created under {ownerId}.");
+                existingChild = LoadDirectory(engine, ownerId, currentPath)
+                    ?? throw new IOException($"The directory {currentPath} wasn't created under {ownerId}.");
             }
         }
     }
